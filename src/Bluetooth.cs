@@ -13,14 +13,22 @@ namespace ValdaRo
     public class Bluetooth
     {
         /// <summary>
-        /// Returns a buffer of exactly bytesToRead bytes, but a single Stream.Read may fill only
-        /// part of it; any unread tail stays zero.
+        /// Returns a buffer of exactly bytesToRead bytes, reading until the frame is whole: 10
+        /// bytes up to the type, then the len at index 8 more. A reply may come in several reads;
+        /// any tail past the frame stays zero.
         /// </summary>
         static byte[] ReadData(Stream stream, int bytesToRead)
         {
             byte[] buffer = new byte[bytesToRead];
 
-            stream.Read(buffer, 0, bytesToRead);
+            int read = 0;
+            while (read < Math.Min(bytesToRead, 10 + buffer[8]))
+            {
+                int count = stream.Read(buffer, read, bytesToRead - read);
+                if (count == 0)
+                    break;
+                read += count;
+            }
 
             return buffer;
         }
@@ -50,25 +58,31 @@ namespace ValdaRo
 
             client.Connect(device.DeviceAddress, BluetoothService.SerialPort);
             NetworkStream stream = client.GetStream();
+            UARTFrame motherboardResponse;
+            UARTFrame lowLatencyResponse;
+            try
+            {
+                byte[] getFirmwareIdFrame = UARTFrame.GetFirmwareIdFrame().ToBytes();
+                stream.Write(getFirmwareIdFrame, 0, getFirmwareIdFrame.Length);
+                // The main board reply is read as a fixed 150-byte buffer and parsed as one frame.
+                motherboardResponse = UARTFrame.FromBytes(ReadData(stream, 150));
+                // Short pause between the two requests so the second reply does not run into the
+                // first.
+                Thread.Sleep(50);
 
-            byte[] getFirmwareIdFrame = UARTFrame.GetFirmwareIdFrame().ToBytes();
-            stream.Write(getFirmwareIdFrame, 0, getFirmwareIdFrame.Length);
-            // The main board reply is read as a fixed 150-byte buffer and parsed as one frame.
-            UARTFrame motherboardResponse = UARTFrame.FromBytes(ReadData(stream, 150));
-            // Short pause between the two requests so the second reply does not run into the
-            // first.
-            Thread.Sleep(50);
+                byte[] getLowLatencyIdFrame = UARTFrame.GetLowLatencyIdFrame().ToBytes();
+                stream.Write(getLowLatencyIdFrame, 0, getLowLatencyIdFrame.Length);
+                byte[] stm_buffer = ReadData(stream, 150);
 
-            byte[] getLowLatencyIdFrame = UARTFrame.GetLowLatencyIdFrame().ToBytes();
-            stream.Write(getLowLatencyIdFrame, 0, getLowLatencyIdFrame.Length);
-            byte[] stm_buffer = ReadData(stream, 150);
+                Console.WriteLine("Got STM Response: " + BitConverter.ToString(stm_buffer).Replace("-",""));
 
-            Console.WriteLine("Got STM Response: " + BitConverter.ToString(stm_buffer).Replace("-",""));
-
-            UARTFrame lowLatencyResponse = UARTFrame.FromBytes(stm_buffer);
-
-            stream.Close();
-            client.Close();
+                lowLatencyResponse = UARTFrame.FromBytes(stm_buffer);
+            }
+            finally
+            {
+                stream.Close();
+                client.Close();
+            }
 
             FlashVerifyPage flashVerifyPage = motherboardResponse.FlashVerifyPage;
             string versionRaw = flashVerifyPage.FirmwareVersionName;
@@ -92,7 +106,7 @@ namespace ValdaRo
 
         /// <summary>
         /// Erases the low-latency module, then writes every page. It returns early with an Error
-        /// result if the erase reply has type 17.
+        /// result if the erase reply has type 17. The connection is closed on every way out.
         /// </summary>
         public UploadProgress UpdateLowLatencyFirmware(ConnectedSpeakerInfo speaker, Firmware firmware, Action<UploadProgress> progress)
         {
@@ -101,40 +115,44 @@ namespace ValdaRo
             client.Connect(device.DeviceAddress, BluetoothService.SerialPort);
 
             NetworkStream stream = client.GetStream();
-
-            progress.Invoke(new UploadProgress
+            UploadProgress uploadResult;
+            try
             {
-                State = UploadProgressState.Erasing,
-                PercentageComplete = 0
-            });
-
-
-            // The erase frame uses address 0 and a two-byte 0xFF payload.
-            byte[] eraseFrame = new UARTFrame(UARTFrameType.FR_MOD_ERASE_CHIP, 0, new byte[] { 0xFF , 0xFF}).ToBytes();
-
-            stream.Write(eraseFrame, 0, eraseFrame.Length);
-
-            // If there was an error in erase chip, get error with ACK frame
-            var ackFrame = UARTFrame.FromBytes(ReadData(stream, 128));
-            Console.WriteLine(string.Format("Got ack from erase frame: {0}", ackFrame.type));
-            // Type 17 is treated as the erase failure reply. This early return leaves the stream
-            // and client open.
-            if (ackFrame.type == 17)
-            {
-                Console.WriteLine("Error in update low latency! Got error: " + BitConverter.ToString(ackFrame.data));
-                return new UploadProgress
+                progress.Invoke(new UploadProgress
                 {
-                    State = UploadProgressState.Error,
-                    PercentageComplete = 1,
-                    WriteAckType = UARTFrameType.FR_MOD_UNACK
-                };
+                    State = UploadProgressState.Erasing,
+                    PercentageComplete = 0
+                });
+
+
+                // The erase frame uses address 0 and a two-byte 0xFF payload.
+                byte[] eraseFrame = new UARTFrame(UARTFrameType.FR_MOD_ERASE_CHIP, 0, new byte[] { 0xFF , 0xFF}).ToBytes();
+
+                stream.Write(eraseFrame, 0, eraseFrame.Length);
+
+                // If there was an error in erase chip, get error with ACK frame
+                var ackFrame = UARTFrame.FromBytes(ReadData(stream, 128));
+                Console.WriteLine(string.Format("Got ack from erase frame: {0}", ackFrame.type));
+                // Type 17 is treated as the erase failure reply.
+                if (ackFrame.type == 17)
+                {
+                    Console.WriteLine("Error in update low latency! Got error: " + BitConverter.ToString(ackFrame.data));
+                    return new UploadProgress
+                    {
+                        State = UploadProgressState.Error,
+                        PercentageComplete = 1,
+                        WriteAckType = UARTFrameType.FR_MOD_UNACK
+                    };
+                }
+
+                // Don't wait for ACK on write, only last ACK frame read is used to determin result
+                uploadResult = this.WriteFirmware(stream, firmware, progress, endAckLength: 50, sleepTime: 20);
             }
-
-            // Don't wait for ACK on write, only last ACK frame read is used to determin result
-            var uploadResult = this.WriteFirmware(stream, firmware, progress, endAckLength: 50, sleepTime: 20);
-
-            stream.Close();
-            client.Close();
+            finally
+            {
+                stream.Close();
+                client.Close();
+            }
 
             Console.WriteLine("Write completed! With ACK Type = {0}", uploadResult.WriteAckType);
 
@@ -154,11 +172,16 @@ namespace ValdaRo
             client.Connect(device.DeviceAddress, BluetoothService.SerialPort);
 
             NetworkStream stream = client.GetStream();
-
-            var uploadResult = this.WriteFirmware(stream, firmware, progress, endAckLength: 128, sleepTime: 50, flashOffset: flashAddressOffset);
-
-            stream.Close();
-            client.Close();
+            UploadProgress uploadResult;
+            try
+            {
+                uploadResult = this.WriteFirmware(stream, firmware, progress, endAckLength: 128, sleepTime: 50, flashOffset: flashAddressOffset);
+            }
+            finally
+            {
+                stream.Close();
+                client.Close();
+            }
 
             Console.WriteLine("Write completed! With ACK Type = {0}", uploadResult.WriteAckType);
 
@@ -239,6 +262,7 @@ namespace ValdaRo
             var bluetoothDeviceAddressList = client.PairedDevices.Where(pd => pd.DeviceName.StartsWith("SBOT-"))
                 .Select(pd => pd.DeviceAddress)
                 .ToList();
+            client.Close();
             
             foreach(var device in bluetoothDeviceAddressList)
             {

@@ -235,9 +235,8 @@ namespace ValdaRo
 
         private int FindNeedle(byte[] needle, byte[] haystack)
         {
-            // The bound stops one byte earlier than needed, so a needle ending at the very last
-            // byte is not found.
-            for (int i = 0; i < (_firmware.Length - needle.Length - 1); i++)
+            // The last start tried leaves the needle ending at the very last byte.
+            for (int i = 0; i <= (_firmware.Length - needle.Length); i++)
             {
                 bool found = true;
                 for (int j = 0; j < needle.Length; j++)

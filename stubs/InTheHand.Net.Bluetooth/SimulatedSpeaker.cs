@@ -41,6 +41,7 @@ namespace InTheHand.Net.Sockets
         public byte[] MainFlash = new byte[FlashSize];
         public byte[] LowLatencyFlash = new byte[FlashSize];
         public bool EraseFails;
+        public bool SplitsReplies;
 
         internal readonly string Name;
         internal readonly BluetoothAddress Address;
@@ -70,7 +71,8 @@ namespace InTheHand.Net.Sockets
 
         /// <summary>
         /// Reads frames until the connection closes or fails: 10 bytes up to the type, then len
-        /// more (address, data and two trailing zero bytes). Each answer goes out in one Write.
+        /// more (address, data and two trailing zero bytes). Each answer goes out in one Write, or
+        /// with SplitsReplies in two, the way a serial link may deliver it in more than one packet.
         /// </summary>
         private void ServeFrames(NetworkStream stream)
         {
@@ -87,8 +89,14 @@ namespace InTheHand.Net.Sockets
                         uint address = BitConverter.ToUInt32(rest, 0);
                         byte[] data = rest.Skip(4).Take(rest.Length - 6).ToArray();
                         byte[] answer = Answer(header[9], address, data);
-                        if (answer != null)
-                            stream.Write(answer, 0, answer.Length);
+                        if (answer == null)
+                            continue;
+                        int split = SplitsReplies ? answer.Length / 2 : answer.Length;
+                        stream.Write(answer, 0, split);
+                        if (split == answer.Length)
+                            continue;
+                        Thread.Sleep(20);
+                        stream.Write(answer, split, answer.Length - split);
                     }
                 }
             }

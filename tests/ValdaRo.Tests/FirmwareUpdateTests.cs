@@ -42,11 +42,13 @@ namespace ValdaRo.Tests
         }
 
         [Theory]
-        [InlineData(3u, 32768, "brie-main-2.1.0.bin")]
-        [InlineData(2u, 65536, "acapella-main-1.9.2.bin")]
-        public async Task UpdateWritesBothImagesAndEndsWithCrcAcks(uint bootloaderMajor, int appFlashStart, string mainFile)
+        [InlineData(3u, 32768, "brie-main-2.1.0.bin", false)]
+        [InlineData(2u, 65536, "acapella-main-1.9.2.bin", false)]
+        [InlineData(3u, 32768, "brie-main-2.1.0.bin", true)]
+        public async Task UpdateWritesBothImagesAndEndsWithCrcAcks(uint bootloaderMajor, int appFlashStart, string mainFile, bool splitsReplies)
         {
             var speaker = InRange(new SimulatedSpeaker("SBOT-1", bootloaderMajor, 1, (uint)appFlashStart, "1.0.0", "1.1.0"));
+            speaker.SplitsReplies = splitsReplies;
             ConnectedSpeakerInfo connected = Connect("SBOT-1", out FirmwareDownload downloader);
             FirmwareGroup images = await downloader.Start(mainFile, LowLatencyFile);
             var progress = new List<UploadProgress>();

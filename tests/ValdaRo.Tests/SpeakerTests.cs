@@ -58,10 +58,12 @@ namespace ValdaRo.Tests
             Assert.Equal(new[] { "SBOT-1", "SBOT-2" }, names);
         }
 
-        [Fact]
-        public void ConnectReadsTheThreeVersions()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ConnectReadsTheThreeVersions(bool splitsReplies)
         {
-            InRange(new SimulatedSpeaker("SBOT-1", 3, 1, 32768, "2.0.3 build 7", "1.1.0"));
+            InRange(new SimulatedSpeaker("SBOT-1", 3, 1, 32768, "2.0.3 build 7", "1.1.0")).SplitsReplies = splitsReplies;
 
             SpeakerSoftwareInfo info = new Bluetooth().ConnectToSpeaker(Find("SBOT-1"));
 
