@@ -322,62 +322,72 @@ namespace ValdaRo
         {
             this.uiPage = UIPage.DOWNLOADING_FIRMWARE;
             Redraw();
-            await this.StartDownloadingFirmware();
-
-            uiPage = UIPage.UPDATING_FIRMWARE;
-            Redraw();
-
-            UploadProgress mainProgress = new UploadProgress();
-            UploadProgress lowLatencyProgress = new UploadProgress();
-            // Callbacks come from the background upload thread; Dispatcher.Invoke keeps the
-            // captured progress values and the label on the UI thread.
-            Action<UploadProgress> updateMainProgress = (p) =>
+            // A failed download or upload lands on the upload failed page.
+            try
             {
-                this.Dispatcher.Invoke(() =>
+                await this.StartDownloadingFirmware();
+
+                uiPage = UIPage.UPDATING_FIRMWARE;
+                Redraw();
+
+                UploadProgress mainProgress = new UploadProgress();
+                UploadProgress lowLatencyProgress = new UploadProgress();
+                // Callbacks come from the background upload thread; Dispatcher.Invoke keeps the
+                // captured progress values and the label on the UI thread.
+                Action<UploadProgress> updateMainProgress = (p) =>
                 {
-                    mainProgress = p;
-                    this.UpdateProgress(mainProgress, lowLatencyProgress);
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        mainProgress = p;
+                        this.UpdateProgress(mainProgress, lowLatencyProgress);
+                    });
+                };
+                Action<UploadProgress> updateLowLatencyProgress = (p) =>
+                {
+                    this.Dispatcher.Invoke(() =>
+                    {
+                        lowLatencyProgress = p;
+                        this.UpdateProgress(mainProgress, lowLatencyProgress);
+                    });
+                };
+
+                Stopwatch timer = new Stopwatch();
+                timer.Start();
+                // Main firmware is uploaded before low-latency, one after the other on the same
+                // worker.
+                UploadResult result = await Task.Run(() =>
+                {
+                    Bluetooth bledevice = new Bluetooth();
+
+                    UploadResult localResult = new UploadResult();
+                    if (ServerFirmware.Motherboard != null)
+                    {
+                        localResult.MainUploadResult = bledevice.UpdateFirmware(this.ConnectedSpeaker, ServerFirmware.Motherboard, updateMainProgress);
+                    }
+                    if (ServerFirmware.LowLatency != null)
+                    {
+                        localResult.LowLatencyResult = bledevice.UpdateLowLatencyFirmware(this.ConnectedSpeaker, ServerFirmware.LowLatency, updateLowLatencyProgress);
+                    }
+                    return localResult;
                 });
-            };
-            Action<UploadProgress> updateLowLatencyProgress = (p) =>
+                timer.Stop();
+
+                Console.WriteLine("Upload complete.\n"
+                    + $"With acks: {result.MainUploadResult?.WriteAckType} and " 
+                    + $"{result.LowLatencyResult?.WriteAckType}" 
+                    + $"Time to update: {timer.Elapsed}"
+                );
+                this.Telemetry.TrackUpdateComplete(result, timer);
+                this.UploadResult = result;
+                this.uiPage = this.UploadResult.IsSuccess ? UIPage.UPLOAD_COMPLETE : UIPage.UPLOAD_FAILED_TRYAGAIN;
+                Redraw();
+            }
+            catch (Exception err)
             {
-                this.Dispatcher.Invoke(() =>
-                {
-                    lowLatencyProgress = p;
-                    this.UpdateProgress(mainProgress, lowLatencyProgress);
-                });
-            };
-
-            Stopwatch timer = new Stopwatch();
-            timer.Start();
-            // Main firmware is uploaded before low-latency, one after the other on the same
-            // worker.
-            UploadResult result = await Task.Run(() =>
-            {
-                Bluetooth bledevice = new Bluetooth();
-
-                UploadResult localResult = new UploadResult();
-                if (ServerFirmware.Motherboard != null)
-                {
-                    localResult.MainUploadResult = bledevice.UpdateFirmware(this.ConnectedSpeaker, ServerFirmware.Motherboard, updateMainProgress);
-                }
-                if (ServerFirmware.LowLatency != null)
-                {
-                    localResult.LowLatencyResult = bledevice.UpdateLowLatencyFirmware(this.ConnectedSpeaker, ServerFirmware.LowLatency, updateLowLatencyProgress);
-                }
-                return localResult;
-            });
-            timer.Stop();
-
-            Console.WriteLine("Upload complete.\n"
-                + $"With acks: {result.MainUploadResult?.WriteAckType} and " 
-                + $"{result.LowLatencyResult?.WriteAckType}" 
-                + $"Time to update: {timer.Elapsed}"
-            );
-            this.Telemetry.TrackUpdateComplete(result, timer);
-            this.UploadResult = result;
-            this.uiPage = this.UploadResult.IsSuccess ? UIPage.UPLOAD_COMPLETE : UIPage.UPLOAD_FAILED_TRYAGAIN;
-            Redraw();
+                Console.WriteLine($"Got update error: {err}");
+                this.uiPage = UIPage.UPLOAD_FAILED_TRYAGAIN;
+                Redraw();
+            }
         }
 
         private void RestartButton_Click(object sender, EventArgs e)
