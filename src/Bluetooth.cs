@@ -133,8 +133,8 @@ namespace ValdaRo
                 // If there was an error in erase chip, get error with ACK frame
                 var ackFrame = UARTFrame.FromBytes(ReadData(stream, 128));
                 Console.WriteLine(string.Format("Got ack from erase frame: {0}", ackFrame.type));
-                // Type 17 is treated as the erase failure reply.
-                if (ackFrame.type == 17)
+                // FR_MOD_UNACK is treated as the erase failure reply.
+                if (ackFrame.type == (byte)UARTFrameType.FR_MOD_UNACK)
                 {
                     Console.WriteLine("Error in update low latency! Got error: " + BitConverter.ToString(ackFrame.data));
                     return new UploadProgress
@@ -223,7 +223,7 @@ namespace ValdaRo
             var endFrame = WriteAckFrame(stream, firmware, endAckLength);
 
             // If frame type is ACK, then the device received wrote everything properly, check CRC etc.
-            bool isAck = endFrame.type == 4 || endFrame.type == 11;
+            bool isAck = endFrame.type == (byte)UARTFrameType.FR_CRC_ACK || endFrame.type == (byte)UARTFrameType.FR_RFMOD_CRC_ACK;
 
             UploadProgress ret = new UploadProgress
             {

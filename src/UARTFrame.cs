@@ -57,7 +57,7 @@ namespace ValdaRo
             get
             {
                 // Only the first 128 bytes of data are passed on.
-                return STMInfo.FromBytes(this.data.Take(128).ToArray());
+                return STMInfo.FromBytes(this.data.Take(STMInfo.TOTAL_LENGTH).ToArray());
             }
         }
 
