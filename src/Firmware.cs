@@ -291,7 +291,7 @@ namespace ValdaRo
 
             var data = parts.ToArray();
 
-            return new UARTFrame(UARTFrameType.FR_RFMOD_WRITE_END, (uint)Type.CalculatePageAddress(NumPages - 1), data);
+            return new UARTFrame(UARTFrameType.FR_RFMOD_WRITE_END, Type.CalculatePageAddress(NumPages - 1), data);
         }
 
         /// <summary>

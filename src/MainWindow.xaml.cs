@@ -250,7 +250,7 @@ namespace ValdaRo
 
         private void UpdateProgress(UploadProgress mainProgress, UploadProgress lowLatencyProgress)
         {
-            List<string> progressText = new List<string>(new string[] { });
+            List<string> progressText = new List<string>();
             // Erasing on the low-latency side takes precedence over any main-side state in the
             // status line.
             if(lowLatencyProgress.State == UploadProgressState.Erasing)
