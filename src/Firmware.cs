@@ -236,7 +236,7 @@ namespace ValdaRo
         private int FindNeedle(byte[] needle, byte[] haystack)
         {
             // The last start tried leaves the needle ending at the very last byte.
-            for (int i = 0; i <= (_firmware.Length - needle.Length); i++)
+            for (int i = 0; i <= (haystack.Length - needle.Length); i++)
             {
                 bool found = true;
                 for (int j = 0; j < needle.Length; j++)
@@ -257,37 +257,37 @@ namespace ValdaRo
         public UARTFrame GetAckWriteFrame()
         {
             if (!Type.IsMain())
-                return _GetLowLatencyAWF();
-            return _GetMainAWF();
+                return GetLowLatencyAckWriteFrame();
+            return GetMainAckWriteFrame();
         }
 
-        private UARTFrame _GetMainAWF()
+        private UARTFrame GetMainAckWriteFrame()
         {
             var parts = new MemoryStream();
-            var stream = new BinaryWriter(parts);
+            var writer = new BinaryWriter(parts);
 
             // The main end frame holds the CRC, the length, a version label and 10 zero bytes,
             // written little-endian by BinaryWriter.
-            stream.Write(this.Crc32);
-            stream.Write(this.Length);
-            stream.Write(Encoding.ASCII.GetBytes("File version : " + this.Version));
-            stream.Write(new byte[10]);
+            writer.Write(this.Crc32);
+            writer.Write(this.Length);
+            writer.Write(Encoding.ASCII.GetBytes("File version : " + this.Version));
+            writer.Write(new byte[10]);
 
             var data = parts.ToArray();
 
             return new UARTFrame(UARTFrameType.FR_WRITE_END, 0, data);
         }
 
-        private UARTFrame _GetLowLatencyAWF()
+        private UARTFrame GetLowLatencyAckWriteFrame()
         {
             var parts = new MemoryStream();
-            var stream = new BinaryWriter(parts);
+            var writer = new BinaryWriter(parts);
 
             // The low-latency end frame holds up to 120 raw version bytes, then the length, then
             // the CRC, addressed at the last page.
-            stream.Write(VersionRaw.Take(120).ToArray());
-            stream.Write(this.Length);
-            stream.Write(this.Crc32);
+            writer.Write(VersionRaw.Take(120).ToArray());
+            writer.Write(this.Length);
+            writer.Write(this.Crc32);
 
             var data = parts.ToArray();
 

@@ -357,16 +357,16 @@ namespace ValdaRo
                 // worker.
                 UploadResult result = await Task.Run(() =>
                 {
-                    Bluetooth bledevice = new Bluetooth();
+                    Bluetooth bluetooth = new Bluetooth();
 
                     UploadResult localResult = new UploadResult();
                     if (ServerFirmware.Motherboard != null)
                     {
-                        localResult.MainUploadResult = bledevice.UpdateFirmware(this.ConnectedSpeaker, ServerFirmware.Motherboard, updateMainProgress);
+                        localResult.MainUploadResult = bluetooth.UpdateFirmware(this.ConnectedSpeaker, ServerFirmware.Motherboard, updateMainProgress);
                     }
                     if (ServerFirmware.LowLatency != null)
                     {
-                        localResult.LowLatencyResult = bledevice.UpdateLowLatencyFirmware(this.ConnectedSpeaker, ServerFirmware.LowLatency, updateLowLatencyProgress);
+                        localResult.LowLatencyResult = bluetooth.UpdateLowLatencyFirmware(this.ConnectedSpeaker, ServerFirmware.LowLatency, updateLowLatencyProgress);
                     }
                     return localResult;
                 });
